@@ -78,14 +78,14 @@ namespace Welrevex.WgcHelper
                 // The source texture size, not the reported content size, decides the PNG
                 // dimensions; these can differ after a window resize.
                 var desc = srcTexture.Description;
-                int width = desc.Width, height = desc.Height;
+                int width = (int)desc.Width, height = (int)desc.Height;
 
                 // Capture textures cannot be read by the CPU, so a staging copy with CPU read
                 // access is made.
                 var stagingDesc = new Texture2DDescription
                 {
-                    Width = width,
-                    Height = height,
+                    Width = (uint)width,
+                    Height = (uint)height,
                     MipLevels = 1,
                     ArraySize = 1,
                     Format = desc.Format,
@@ -101,7 +101,7 @@ namespace Welrevex.WgcHelper
                 // mapped memory, hand it to System.Drawing.Image.Save as PNG.
                 context.CopyResource(stagingTexture, srcTexture);
                 // Map waits for the copy to finish before the memory is read.
-                var mapped = context.Map(stagingTexture, 0, MapMode.Read, MapFlags.None);
+                var mapped = context.Map(stagingTexture, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     // Wrap mapped memory into a Bitmap facade and write PNG via System.Drawing.
@@ -111,7 +111,7 @@ namespace Welrevex.WgcHelper
                     using var bitmap = new System.Drawing.Bitmap(
                         width,
                         height,
-                        mapped.RowPitch,
+                        (int)mapped.RowPitch,
                         System.Drawing.Imaging.PixelFormat.Format32bppArgb,
                         mapped.DataPointer);
                     using var ms = new MemoryStream();
