@@ -35,7 +35,7 @@ public class HtmlPreviewOptionsTests
         var error = Assert.Throws<CliException>(() => HtmlPreviewOptions.Create("  Blue "));
 
         Assert.Equal("invalid_theme", error.Code);
-        Assert.Equal(["auto", "light", "dark"], error.ValidValues);
+        Assert.Equal(["auto", "light", "dark"], error.ValidValues!);
         Assert.Contains("  Blue ", error.Message);
     }
 
