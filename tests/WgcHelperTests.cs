@@ -6,8 +6,10 @@ using System.Text;
 using System.Text.Json;
 
 // Starts the helper as its parent does, and speaks the frames over its real stdin and stdout.
-public class WgcHelperTests
+public class WgcHelperTests : IDisposable
 {
+    private readonly nint display = XOpenDisplay(null);
+
     [DllImport("libX11.so.6")]
     private static extern nint XOpenDisplay(string? name);
 
@@ -28,6 +30,26 @@ public class WgcHelperTests
 
     [DllImport("libX11.so.6")]
     private static extern int XCloseDisplay(nint display);
+
+    public void Dispose()
+    {
+        if (display != 0)
+        {
+            XCloseDisplay(display);
+        }
+    }
+
+    /// <summary>
+    /// Maps a window of the test's own on the X display, with no window manager to move it.
+    /// </summary>
+    private nint ShowWindow(int x, int y, uint width, uint height, uint borderWidth, nuint background)
+    {
+        Assert.NotEqual(0, display);
+        nint window = XCreateSimpleWindow(display, XDefaultRootWindow(display), x, y, width, height, borderWidth, 0, background);
+        XMapWindow(display, window);
+        XSync(display, false);
+        return window;
+    }
 
     private static Process Start(bool withDisplay, params string[] args)
     {
@@ -101,76 +123,54 @@ public class WgcHelperTests
     [Fact]
     public void CaptureStreamsFramesOfTheWindow()
     {
-        nint display = XOpenDisplay(null);
-        Assert.NotEqual(0, display);
-        try
-        {
-            nint window = XCreateSimpleWindow(display, XDefaultRootWindow(display), 30, 40, 64, 48, 2, 0, 0x3366CC);
-            XMapWindow(display, window);
-            XSync(display, false);
-            using Process helper = Start(true);
+        nint window = ShowWindow(30, 40, 64, 48, 2, 0x3366CC);
+        using Process helper = Start(true);
 
-            Send(helper, $"{{\"cmd\":\"capture\",\"hwnd\":{window},\"maxFrames\":2,\"intervalMs\":16}}");
+        Send(helper, $"{{\"cmd\":\"capture\",\"hwnd\":{window},\"maxFrames\":2,\"intervalMs\":16}}");
 
-            long previousTime = 0;
-            for (int i = 0; i < 2; i++)
-            {
-                JsonElement frame = Receive(helper);
-                Assert.Equal("frame", frame.GetProperty("type").GetString());
-                Assert.Equal(window, frame.GetProperty("hwnd").GetInt64());
-                Assert.Equal([30, 40, 98, 92], frame.GetProperty("windowRect").EnumerateArray().Select(v => v.GetInt32()));
-                Assert.Equal([64, 48], frame.GetProperty("clientSize").EnumerateArray().Select(v => v.GetInt32()));
-                Assert.Equal(64, frame.GetProperty("contentWidth").GetInt32());
-                Assert.True(frame.GetProperty("systemRelativeTimeTicks").GetInt64() > previousTime);
-                previousTime = frame.GetProperty("systemRelativeTimeTicks").GetInt64();
-                using var png = new Bitmap(new MemoryStream(frame.GetProperty("pngBase64").GetBytesFromBase64()));
-                Assert.Equal(new Size(64, 48), png.Size);
-                Assert.Equal(Color.FromArgb(0x33, 0x66, 0xCC).ToArgb(), png.GetPixel(0, 0).ToArgb());
-                Assert.Equal(Color.FromArgb(0x33, 0x66, 0xCC).ToArgb(), png.GetPixel(63, 47).ToArgb());
-            }
-            Assert.Equal(2, Receive(helper).GetProperty("frames").GetInt32());
-            AssertEnds(helper);
-        }
-        finally
+        long previousTime = 0;
+        for (int i = 0; i < 2; i++)
         {
-            XCloseDisplay(display);
+            JsonElement frame = Receive(helper);
+            Assert.Equal("frame", frame.GetProperty("type").GetString());
+            Assert.Equal(window, frame.GetProperty("hwnd").GetInt64());
+            Assert.Equal([30, 40, 98, 92], frame.GetProperty("windowRect").EnumerateArray().Select(v => v.GetInt32()));
+            Assert.Equal([64, 48], frame.GetProperty("clientSize").EnumerateArray().Select(v => v.GetInt32()));
+            Assert.Equal(64, frame.GetProperty("contentWidth").GetInt32());
+            Assert.True(frame.GetProperty("systemRelativeTimeTicks").GetInt64() > previousTime);
+            previousTime = frame.GetProperty("systemRelativeTimeTicks").GetInt64();
+            using var png = new Bitmap(new MemoryStream(frame.GetProperty("pngBase64").GetBytesFromBase64()));
+            Assert.Equal(new Size(64, 48), png.Size);
+            Assert.Equal(Color.FromArgb(0x33, 0x66, 0xCC).ToArgb(), png.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0x33, 0x66, 0xCC).ToArgb(), png.GetPixel(63, 47).ToArgb());
         }
+        Assert.Equal(2, Receive(helper).GetProperty("frames").GetInt32());
+        AssertEnds(helper);
     }
 
     [Fact]
     public void CaptureEndsWhenTheWindowIsDestroyed()
     {
-        nint display = XOpenDisplay(null);
-        Assert.NotEqual(0, display);
-        try
-        {
-            nint window = XCreateSimpleWindow(display, XDefaultRootWindow(display), 0, 0, 32, 32, 0, 0, 0);
-            XMapWindow(display, window);
-            XSync(display, false);
-            using Process helper = Start(true);
+        nint window = ShowWindow(0, 0, 32, 32, 0, 0);
+        using Process helper = Start(true);
 
-            Send(helper, $"{{\"cmd\":\"capture\",\"hwnd\":{window},\"maxFrames\":1000,\"intervalMs\":16}}");
-            Assert.Equal("frame", Receive(helper).GetProperty("type").GetString());
-            XDestroyWindow(display, window);
-            XSync(display, false);
-            var sinceDestroyed = Stopwatch.StartNew();
+        Send(helper, $"{{\"cmd\":\"capture\",\"hwnd\":{window},\"maxFrames\":1000,\"intervalMs\":16}}");
+        Assert.Equal("frame", Receive(helper).GetProperty("type").GetString());
+        XDestroyWindow(display, window);
+        XSync(display, false);
+        var sinceDestroyed = Stopwatch.StartNew();
 
-            JsonElement message;
-            do
-            {
-                message = Receive(helper);
-            }
-            while (message.GetProperty("type").GetString() == "frame");
-            Assert.Equal("done", message.GetProperty("type").GetString());
-            Assert.True(message.GetProperty("frames").GetInt32() < 10);
-            // Well before the 19 s deadline that would also end the capture.
-            Assert.True(sinceDestroyed.Elapsed < TimeSpan.FromSeconds(5));
-            AssertEnds(helper);
-        }
-        finally
+        JsonElement message;
+        do
         {
-            XCloseDisplay(display);
+            message = Receive(helper);
         }
+        while (message.GetProperty("type").GetString() == "frame");
+        Assert.Equal("done", message.GetProperty("type").GetString());
+        Assert.True(message.GetProperty("frames").GetInt32() < 10);
+        // Well before the 19 s deadline that would also end the capture.
+        Assert.True(sinceDestroyed.Elapsed < TimeSpan.FromSeconds(5));
+        AssertEnds(helper);
     }
 
     [Theory]
