@@ -6,9 +6,11 @@ using System.Text;
 using System.Text.Json;
 
 // Starts the helper as its parent does, and speaks the frames over its real stdin and stdout.
-public class WgcHelperTests : IDisposable
+public class WgcHelperTests
 {
-    private readonly nint display = XOpenDisplay(null);
+    // One connection for the whole run: Xvfb resets when its last client leaves, and refuses
+    // connections while it does.
+    private static readonly nint display = XOpenDisplay(null);
 
     [DllImport("libX11.so.6")]
     private static extern nint XOpenDisplay(string? name);
@@ -28,21 +30,10 @@ public class WgcHelperTests : IDisposable
     [DllImport("libX11.so.6")]
     private static extern int XSync(nint display, bool discard);
 
-    [DllImport("libX11.so.6")]
-    private static extern int XCloseDisplay(nint display);
-
-    public void Dispose()
-    {
-        if (display != 0)
-        {
-            XCloseDisplay(display);
-        }
-    }
-
     /// <summary>
     /// Maps a window of the test's own on the X display, with no window manager to move it.
     /// </summary>
-    private nint ShowWindow(int x, int y, uint width, uint height, uint borderWidth, nuint background)
+    private static nint ShowWindow(int x, int y, uint width, uint height, uint borderWidth, nuint background)
     {
         Assert.NotEqual(0, display);
         nint window = XCreateSimpleWindow(display, XDefaultRootWindow(display), x, y, width, height, borderWidth, 0, background);
