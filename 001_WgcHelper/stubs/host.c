@@ -111,18 +111,16 @@ static Fn item_vtbl[3] = { UNKNOWN };
 static Texture *new_texture(Device *device, const TextureDesc *desc)
 {
     Texture *texture = calloc(1, sizeof *texture);
-    if (texture && !(texture->pixels = calloc((size_t)desc->Width * desc->Height, 4)))
+    if (!texture) return NULL;
+    if (!(texture->pixels = calloc((size_t)desc->Width * desc->Height, 4)))
     {
         free(texture);
         return NULL;
     }
-    if (texture)
-    {
-        texture->com = (Com){ texture_vtbl, 1, &texture->com, destroy_texture };
-        texture->device = device;
-        texture->desc = *desc;
-        add_ref(&device->com);
-    }
+    texture->com = (Com){ texture_vtbl, 1, &texture->com, destroy_texture };
+    texture->device = device;
+    texture->desc = *desc;
+    add_ref(&device->com);
     return texture;
 }
 
