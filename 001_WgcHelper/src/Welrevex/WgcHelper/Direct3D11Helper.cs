@@ -95,8 +95,10 @@ namespace Welrevex.WgcHelper
                     CPUAccessFlags = CpuAccessFlags.Read,
                     MiscFlags = ResourceOptionFlags.None
                 };
-                using ID3D11Texture2D stagingTexture = srcTexture.Device.CreateTexture2D(stagingDesc);
-                using var context = srcTexture.Device.ImmediateContext;
+                // Each read of Device adds a reference, so it is read once and released.
+                using ID3D11Device device = srcTexture.Device;
+                using ID3D11Texture2D stagingTexture = device.CreateTexture2D(stagingDesc);
+                using var context = device.ImmediateContext;
                 // Copy GPU to CPU staging, Map, build a System.Drawing.Bitmap facade over the
                 // mapped memory, hand it to System.Drawing.Image.Save as PNG.
                 context.CopyResource(stagingTexture, srcTexture);
