@@ -64,12 +64,13 @@ internal static class CaptureLoop
             return;
         }
 
+        // Declared first so that it is disposed last, after the session has stopped raising frames.
+        using SemaphoreSlim arrived = new SemaphoreSlim(0);
         using IDirect3DDevice device = Direct3D11Helper.CreateDevice();
         using Direct3D11CaptureFramePool pool = Direct3D11CaptureFramePool.CreateFreeThreaded(device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
         using GraphicsCaptureSession session = pool.CreateCaptureSession(item);
         session.IsCursorCaptureEnabled = false;
 
-        using SemaphoreSlim arrived = new SemaphoreSlim(0);
         Direct3D11CaptureFrame? pending = null;
         object gate = new object();
         // Runs on a capture thread. Only the newest frame is kept; an unread earlier one is
