@@ -5,11 +5,6 @@ using System.Runtime.InteropServices;
 using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX.Direct3D11;
 
-// Declared so that the helper's using directive resolves; the helper calls nothing in it.
-namespace System.Runtime.InteropServices.WindowsRuntime
-{
-}
-
 namespace WinRT
 {
     public static class ComWrappersSupport
