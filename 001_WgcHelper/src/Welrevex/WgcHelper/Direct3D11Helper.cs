@@ -45,9 +45,9 @@ namespace Welrevex.WgcHelper
             int hr = D3D11CreateDevice(IntPtr.Zero, D3D_DRIVER_TYPE_HARDWARE, IntPtr.Zero,
                                        D3D11_CREATE_DEVICE_BGRA_SUPPORT, IntPtr.Zero, 0, D3D11_SDK_VERSION,
                                        out IntPtr dxgiDevice, IntPtr.Zero, IntPtr.Zero);
-            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hr);
+            Marshal.ThrowExceptionForHR(hr);
             hr = CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice, out IntPtr inspectable);
-            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hr);
+            Marshal.ThrowExceptionForHR(hr);
             try
             {
                 // The projected object holds its own references, so both raw pointers are released
@@ -56,8 +56,8 @@ namespace Welrevex.WgcHelper
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.Release(inspectable);
-                System.Runtime.InteropServices.Marshal.Release(dxgiDevice);
+                Marshal.Release(inspectable);
+                Marshal.Release(dxgiDevice);
             }
         }
 
