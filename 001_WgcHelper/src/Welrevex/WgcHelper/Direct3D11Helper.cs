@@ -69,7 +69,7 @@ namespace Welrevex.WgcHelper
             IntPtr texPtr = IntPtr.Zero;
             try
             {
-                Guid iid = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c"); // ID3D11Texture2D
+                Guid iid = typeof(ID3D11Texture2D).GUID;
                 texPtr = access.GetInterface(ref iid);
                 using var srcTexture = new ID3D11Texture2D(texPtr);
                 // srcTexture owns texPtr now; do not Release manually later.
@@ -84,8 +84,8 @@ namespace Welrevex.WgcHelper
                 // access is made.
                 var stagingDesc = new Texture2DDescription
                 {
-                    Width = (uint)width,
-                    Height = (uint)height,
+                    Width = desc.Width,
+                    Height = desc.Height,
                     MipLevels = 1,
                     ArraySize = 1,
                     Format = desc.Format,
